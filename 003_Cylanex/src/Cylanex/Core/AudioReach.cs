@@ -1,0 +1,89 @@
+using System.Runtime.CompilerServices;
+using AudioInternal;
+using Cylanex.Interop;
+
+
+namespace Cylanex.Core
+{
+    public static class AudioReach
+    {
+        public static HashSet<uint> UnmutedPids()
+        {
+            try
+            {
+                // At most 256 pids are read; n is taken as the count the native call filled.
+                var pids = new uint[256];
+                if (GhNative.GhAudio_ListUnmutedPids(pids, pids.Length, out var n) == 0)
+                {
+                    return new HashSet<uint>(RuntimeHelpers.GetSubArray(pids, ..n));
+                }
+            }
+            catch
+            {
+            }
+
+            return new HashSet<uint>();
+        }
+
+        public static HashSet<uint> Within(IEnumerable<uint> audible, string exe, IReadOnlyCollection<uint> roots)
+        {
+            // Only roots whose image path matches exe, ignoring case, can claim descendants.
+            return SelectAudibleRoots(audible, ListProcessRefs(roots).Where(r => string.Equals(r.ExePath, exe, StringComparison.OrdinalIgnoreCase)
+            ), new ProcessTree());
+        }
+
+        internal static List<AudioProcessRef> ListProcessRefs(IEnumerable<uint> pids)
+        {
+            return pids.Distinct().Select(AudioProcessRef.Capture).Where(r => r.IsValid).ToList();
+        }
+
+        internal static HashSet<uint> SelectAudibleRoots(IEnumerable<uint> audible, IEnumerable<AudioProcessRef> roots)
+        {
+            return SelectAudibleRoots(audible, roots, new ProcessTree());
+        }
+
+        internal static HashSet<uint> SelectAudibleRoots(IEnumerable<uint> audible, IEnumerable<AudioProcessRef> roots, ProcessTree tree)
+        {
+            // Roots are kept only if they still match the live process tree record, so a root
+            // whose pid was reused is ignored.
+            var dictionary = roots.Where(r => r.IsSameProcess(ToProcessRef(tree.GetRecord(r.Pid)))).ToDictionary(r => r.Pid);
+            var hashSet = new HashSet<uint>();
+            foreach (var item in audible.Distinct())
+            {
+                var procRec = tree.GetRecord(item);
+                var hashSet2 = new HashSet<uint>();
+                AppFamily.ProcRec procRec2;
+                // Walks up parents at most 64 steps, stopping on pid 0 or a pid already seen, so
+                // cycles in parent links cannot loop forever.
+                for (var i = 0; i < 64 && procRec.Pid != 0 && hashSet2.Add(procRec.Pid); procRec = procRec2, i++)
+                {
+                    if (!ToProcessRef(procRec).IsValid)
+                    {
+                        break;
+                    }
+
+                    if (dictionary.ContainsKey(procRec.Pid))
+                    {
+                        hashSet.Add(item);
+                        break;
+                    }
+
+                    procRec2 = tree.GetRecord(procRec.ParentPid);
+                    // A parent created after its child must be a reused pid, not the real parent,
+                    // so the walk stops there.
+                    if (!ToProcessRef(procRec2).IsValid || procRec2.CreatedTicks > procRec.CreatedTicks)
+                    {
+                        break;
+                    }
+                }
+            }
+
+            return hashSet;
+        }
+
+        private static AudioProcessRef ToProcessRef(AppFamily.ProcRec record)
+        {
+            return new AudioProcessRef(record.Pid, record.CreatedTicks, record.ExePath);
+        }
+    }
+}
