@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Cylanex.Licensing;
 using App.Strings;
 
 namespace Licensing;

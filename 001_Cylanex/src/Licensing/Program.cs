@@ -67,7 +67,7 @@ internal static class Program
             return;
         }
 
-        var app = new App();
+        var app = new Cylanex.App.App();
         app.InitializeComponent();
         app.Run();
     }
