@@ -6,7 +6,7 @@ namespace Cylanex.App;
 /// <summary>The app's settings and hiding rules, kept as JSON in the data folder.</summary>
 public sealed class AppConfig
 {
-    private string path = CylanexPaths.In("config.json");
+    private string path = "";
 
     public bool ProtectWindowFromCapture { get; set; } = true;
 
