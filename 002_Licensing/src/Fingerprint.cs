@@ -112,7 +112,8 @@ internal static class Fingerprint
     private static string? QueryWmi(string className, string property)
     {
         using var searcher = new ManagementObjectSearcher(StringTable.ResourceString5() + property + StringTable.ResourceString6() + className);
-        foreach (ManagementBaseObject item in searcher.Get())
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject item in results)
         {
             using (item)
             {
@@ -147,12 +148,14 @@ internal static class Fingerprint
             try
             {
                 using var partitions = new ManagementObjectSearcher(StringTable.ResourceString7() + root + StringTable.ResourceString8());
-                foreach (ManagementBaseObject partition in partitions.Get())
+                using var partitionResults = partitions.Get();
+                foreach (ManagementBaseObject partition in partitionResults)
                 {
                     using (partition)
                     {
                         using var drives = new ManagementObjectSearcher(StringTable.ResourceString9() + (string)partition[StringTable.ResourceString10()] + StringTable.ResourceString11());
-                        foreach (ManagementBaseObject drive in drives.Get())
+                        using var driveResults = drives.Get();
+                        foreach (ManagementBaseObject drive in driveResults)
                         {
                             using (drive)
                             {
