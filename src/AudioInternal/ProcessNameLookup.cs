@@ -6,30 +6,29 @@ namespace AudioInternal {
     internal static class ProcessNameLookup {
         public static (string name, string path) ResolveProcessName(uint pid)
         {
-            // 4096 is passed as the access mask; a failed open returns empty name and path, which
-            // makes a capture invalid.
-            var intPtr = Win32.OpenProcess(4096u, false, pid);
-            if (intPtr == IntPtr.Zero)
+            // A failed open returns empty name and path, which makes a capture invalid.
+            var handle = Win32.OpenProcess(Win32.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+            if (handle == IntPtr.Zero)
             {
                 return ("", "");
             }
 
             try
             {
-                var stringBuilder = new System.Text.StringBuilder(1024);
+                var buffer = new System.Text.StringBuilder(1024);
                 // Passed by ref: holds buffer capacity in, characters written out.
-                var nSize = (uint)stringBuilder.Capacity;
-                if (Win32.QueryFullProcessImageName(intPtr, 0u, stringBuilder, ref nSize))
+                var nSize = (uint)buffer.Capacity;
+                if (Win32.QueryFullProcessImageName(handle, 0u, buffer, ref nSize))
                 {
-                    var text = stringBuilder.ToString();
-                    return (Path.GetFileNameWithoutExtension(text), text);
+                    var path = buffer.ToString();
+                    return (Path.GetFileNameWithoutExtension(path), path);
                 }
 
                 return ("", "");
             }
             finally
             {
-                Win32.CloseHandle(intPtr);
+                Win32.CloseHandle(handle);
             }
         }
     }

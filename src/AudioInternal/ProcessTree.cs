@@ -9,21 +9,17 @@ namespace AudioInternal;
 /// <summary>Snapshot of the OS process tree (Toolhelp32) plus lazily built process records.</summary>
 internal sealed class ProcessTree
 {
-    /// <summary>
-    /// ca maps pid to parent pid, cb maps pid to exe name, cc maps parent pid to its child pids,
-    /// and cd caches records built by GetRecord.
-    /// </summary>
-    private readonly Dictionary<uint, uint> ca;
-    private readonly Dictionary<uint, string> cb;
-    private readonly Dictionary<uint, List<uint>> cc;
-    private readonly Dictionary<uint, AppFamily.ProcRec> cd;
+    private readonly Dictionary<uint, uint> parentOf;
+    private readonly Dictionary<uint, string> exeNameOf;
+    private readonly Dictionary<uint, List<uint>> childrenOf;
+    private readonly Dictionary<uint, AppFamily.ProcRec> records;
 
     public ProcessTree()
     {
-        ca = new Dictionary<uint, uint>();
-        cb = new Dictionary<uint, string>();
-        cc = new Dictionary<uint, List<uint>>();
-        cd = new Dictionary<uint, AppFamily.ProcRec>();
+        parentOf = new Dictionary<uint, uint>();
+        exeNameOf = new Dictionary<uint, string>();
+        childrenOf = new Dictionary<uint, List<uint>>();
+        records = new Dictionary<uint, AppFamily.ProcRec>();
 
         // If the snapshot fails, all maps stay empty, so GetExeName returns "" and GetRecord
         // returns Missing for every pid.
@@ -43,18 +39,19 @@ internal sealed class ProcessTree
             do
             {
                 uint pid = entry.th32ProcessID;
-                // Pid 0 is never stored as a key, though it can still appear as a parent in cc.
+                // Pid 0 is never stored as a key, though it can still appear as a parent in
+                // childrenOf.
                 if (pid == 0)
                 {
                     continue;
                 }
-                ca[pid] = entry.th32ParentProcessID;
-                cb[pid] = entry.szExeFile ?? "";
+                parentOf[pid] = entry.th32ParentProcessID;
+                exeNameOf[pid] = entry.szExeFile ?? "";
                 // Children are grouped under the parent pid even when that parent is not itself in
                 // the snapshot.
-                if (!cc.TryGetValue(entry.th32ParentProcessID, out List<uint>? kids))
+                if (!childrenOf.TryGetValue(entry.th32ParentProcessID, out List<uint>? kids))
                 {
-                    cc[entry.th32ParentProcessID] = kids = [];
+                    childrenOf[entry.th32ParentProcessID] = kids = [];
                 }
                 kids.Add(pid);
             } while (Win32.Process32NextW(h, ref entry));
@@ -69,24 +66,24 @@ internal sealed class ProcessTree
     // process list -----
     internal ProcessTree(IEnumerable<AppFamily.ProcRec> fixture)
     {
-        ca = new Dictionary<uint, uint>();
-        cb = new Dictionary<uint, string>();
-        cc = new Dictionary<uint, List<uint>>();
-        cd = new Dictionary<uint, AppFamily.ProcRec>();
+        parentOf = new Dictionary<uint, uint>();
+        exeNameOf = new Dictionary<uint, string>();
+        childrenOf = new Dictionary<uint, List<uint>>();
+        records = new Dictionary<uint, AppFamily.ProcRec>();
         foreach (AppFamily.ProcRec r in fixture)
         {
             // A null ExePath becomes "" so the file-name lookup below gets a string.
             AppFamily.ProcRec rec = r with { ExePath = r.ExePath ?? "" };
-            ca[rec.Pid] = rec.ParentPid;
-            cb[rec.Pid] = System.IO.Path.GetFileName(rec.ExePath);
-            if (!cc.TryGetValue(rec.ParentPid, out List<uint>? kids))
+            parentOf[rec.Pid] = rec.ParentPid;
+            exeNameOf[rec.Pid] = Path.GetFileName(rec.ExePath);
+            if (!childrenOf.TryGetValue(rec.ParentPid, out List<uint>? kids))
             {
-                cc[rec.ParentPid] = kids = [];
+                childrenOf[rec.ParentPid] = kids = [];
             }
             kids.Add(rec.Pid);
             // Fixture records pre-fill the cache, so GetRecord returns them without calling the
             // process APIs.
-            cd[rec.Pid] = rec;
+            records[rec.Pid] = rec;
         }
     }
 
@@ -94,25 +91,25 @@ internal sealed class ProcessTree
     /// <c>""</c> for a pid that wasn't present when the snapshot was taken.</summary>
     public string GetExeName(uint pid)
     {
-        return cb.TryGetValue(pid, out string? n) ? n : "";
+        return exeNameOf.TryGetValue(pid, out string? n) ? n : "";
     }
 
     public AppFamily.ProcRec GetRecord(uint pid)
     {
-        if (cd.TryGetValue(pid, out AppFamily.ProcRec cached))
+        if (records.TryGetValue(pid, out AppFamily.ProcRec cached))
         {
             return cached;
         }
-        if (!ca.TryGetValue(pid, out uint ppid))
+        if (!parentOf.TryGetValue(pid, out uint ppid))
         {
             // Unknown pids are cached as Missing too, so a repeat lookup returns the cached
             // Missing.
-            return cd[pid] = AppFamily.ProcRec.Missing;
+            return records[pid] = AppFamily.ProcRec.Missing;
         }
         // The record pairs the pid with its creation time, which is 0 when the process can't be
         // opened.
-        var rec = new AppFamily.ProcRec(pid, ppid, GetCreationTime(pid), ProcessNameLookup.ResolveProcessName(pid).Item2 ?? "");
-        cd[pid] = rec;
+        var rec = new AppFamily.ProcRec(pid, ppid, GetCreationTime(pid), ProcessNameLookup.ResolveProcessName(pid).path ?? "");
+        records[pid] = rec;
         return rec;
     }
 
@@ -128,7 +125,7 @@ internal sealed class ProcessTree
             var next = new List<uint>();
             foreach (uint p in frontier)
             {
-                if (!cc.TryGetValue(p, out List<uint>? kids))
+                if (!childrenOf.TryGetValue(p, out List<uint>? kids))
                 {
                     continue;
                 }
@@ -158,7 +155,7 @@ internal sealed class ProcessTree
         for (int depth = 0; depth < maxDepth; depth++)
         {
             // The walk ends at an unknown pid, a parent of 0, or a parent already visited.
-            if (!ca.TryGetValue(current, out uint parent) || parent == 0 || !seen.Add(parent))
+            if (!parentOf.TryGetValue(current, out uint parent) || parent == 0 || !seen.Add(parent))
             {
                 break;
             }
@@ -173,7 +170,7 @@ internal sealed class ProcessTree
             var next = new List<uint>();
             foreach (uint p in frontier)
             {
-                if (!cc.TryGetValue(p, out List<uint>? kids))
+                if (!childrenOf.TryGetValue(p, out List<uint>? kids))
                 {
                     continue;
                 }

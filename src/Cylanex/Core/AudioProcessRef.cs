@@ -42,11 +42,11 @@ namespace Cylanex.Core {
             uint processId
         )
         {
-            var num = ProcessTree.GetCreationTime(processId);
-            var text = ProcessNameLookup.ResolveProcessName(processId).Item2;
+            var birth = ProcessTree.GetCreationTime(processId);
+            var exePath = ProcessNameLookup.ResolveProcessName(processId).path;
             // Creation time is read before and after resolving the path; if it changed or is not
             // positive, the pid was reused or gone and default, which is invalid, is returned.
-            return num <= 0 || ProcessTree.GetCreationTime(processId) != num ? default : new AudioProcessRef(processId, num, text);
+            return birth <= 0 || ProcessTree.GetCreationTime(processId) != birth ? default : new AudioProcessRef(processId, birth, exePath);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace Cylanex.Core {
 
         public override bool Equals(
             object? obj
-        ) => obj is AudioProcessRef && Equals((AudioProcessRef)obj);
+        ) => obj is AudioProcessRef other && Equals(other);
 
         /// <summary>
         /// Unlike IsSameProcess, this compares the path case-sensitively and treats two default

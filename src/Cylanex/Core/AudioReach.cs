@@ -46,39 +46,39 @@ namespace Cylanex.Core
         {
             // Roots are kept only if they still match the live process tree record, so a root
             // whose pid was reused is ignored.
-            var dictionary = roots.Where(r => r.IsSameProcess(ToProcessRef(tree.GetRecord(r.Pid)))).ToDictionary(r => r.Pid);
-            var hashSet = new HashSet<uint>();
-            foreach (var item in audible.Distinct())
+            var liveRoots = roots.Where(r => r.IsSameProcess(ToProcessRef(tree.GetRecord(r.Pid)))).ToDictionary(r => r.Pid);
+            var claimed = new HashSet<uint>();
+            foreach (var pid in audible.Distinct())
             {
-                var procRec = tree.GetRecord(item);
-                var hashSet2 = new HashSet<uint>();
-                AppFamily.ProcRec procRec2;
+                var current = tree.GetRecord(pid);
+                var seen = new HashSet<uint>();
+                AppFamily.ProcRec parent;
                 // Walks up parents at most 64 steps, stopping on pid 0 or a pid already seen, so
                 // cycles in parent links cannot loop forever.
-                for (var i = 0; i < 64 && procRec.Pid != 0 && hashSet2.Add(procRec.Pid); procRec = procRec2, i++)
+                for (var i = 0; i < 64 && current.Pid != 0 && seen.Add(current.Pid); current = parent, i++)
                 {
-                    if (!ToProcessRef(procRec).IsValid)
+                    if (!ToProcessRef(current).IsValid)
                     {
                         break;
                     }
 
-                    if (dictionary.ContainsKey(procRec.Pid))
+                    if (liveRoots.ContainsKey(current.Pid))
                     {
-                        hashSet.Add(item);
+                        claimed.Add(pid);
                         break;
                     }
 
-                    procRec2 = tree.GetRecord(procRec.ParentPid);
+                    parent = tree.GetRecord(current.ParentPid);
                     // A parent created after its child must be a reused pid, not the real parent,
                     // so the walk stops there.
-                    if (!ToProcessRef(procRec2).IsValid || procRec2.CreatedTicks > procRec.CreatedTicks)
+                    if (!ToProcessRef(parent).IsValid || parent.CreatedTicks > current.CreatedTicks)
                     {
                         break;
                     }
                 }
             }
 
-            return hashSet;
+            return claimed;
         }
 
         private static AudioProcessRef ToProcessRef(AppFamily.ProcRec record)

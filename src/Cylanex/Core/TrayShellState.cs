@@ -146,7 +146,7 @@ public static class TrayShellState
         uint ownerPid = 0;
         // ownerPid stays 0 for GUID icons, which have no owner window.
         if (icon.OwnerHwnd != 0) _ = Win32.GetWindowThreadProcessId((IntPtr)icon.OwnerHwnd, out ownerPid);
-        string exe = icon.ExePath.Length > 0 ? icon.ExePath : ProcessNameLookup.ResolveProcessName(ownerPid).Item2;
+        string exe = icon.ExePath.Length > 0 ? icon.ExePath : ProcessNameLookup.ResolveProcessName(ownerPid).path;
         return TrayVisibilityClaims.ClaimOrDefer(ClaimKey(icon), exe, ownerPid, () => Reveal(icon), new RecoverEntry
         {
             ExePath = exe,
