@@ -21,11 +21,8 @@ namespace AudioInternal {
 
         internal MuteTracker(Func<uint, AudioProcessRef> capture, Func<uint, bool, bool> setMute)
         {
-            var captureFn = capture;
-            var setMuteFn = setMute;
-            this.capture = captureFn;
-            this.setMute = setMuteFn;
-
+            this.capture = capture;
+            this.setMute = setMute;
         }
 
         internal HashSet<uint> GetActivePids()
@@ -117,16 +114,12 @@ namespace AudioInternal {
                     var process = entry.Process;
                     // Unmutes only if the pid still names the same process, so a reused pid is not
                     // unmuted; the entry is removed either way.
-                    if (process.IsSameProcess(capture(entry.Process.Pid)))
+                    if (process.IsSameProcess(capture(process.Pid)))
                     {
-                        process = entry.Process;
                         _ = setMute(process.Pid, false);
                     }
 
-                    process = entry.Process;
                     _ = entries.Remove(process.Pid);
-
-
                 }
             }
         }
@@ -149,8 +142,7 @@ namespace AudioInternal {
             TrackedEntry entry
         )
         {
-            var process = entry.Process;
-            return process.IsSameProcess(capture(entry.Process.Pid));
+            return entry.Process.IsSameProcess(capture(entry.Process.Pid));
         }
 
 
