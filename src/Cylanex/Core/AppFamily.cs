@@ -23,19 +23,19 @@ public static class AppFamily
         if (string.IsNullOrEmpty(exePath) || ownPids.Count == 0) return result;
         try
         {
-            var svc = new ProcessTree();
+            var tree = new ProcessTree();
             var baseName = Path.GetFileName(exePath);
             var collected = new Dictionary<string, HashSet<uint>>(StringComparer.OrdinalIgnoreCase);
             foreach (var ownPid in ownPids)
-                foreach (var pid in svc.GetAncestors(ownPid, MaxAncestryClimb))
+                foreach (var pid in tree.GetAncestors(ownPid, MaxAncestryClimb))
                 {
-                    if (Enumerable.Contains(ownPids, pid)) continue;
-                    if (svc.GetExeName(pid).Equals(baseName, StringComparison.OrdinalIgnoreCase)) continue;
-                    var rec = svc.GetRecord(pid);
+                    if (ownPids.Contains(pid)) continue;
+                    if (tree.GetExeName(pid).Equals(baseName, StringComparison.OrdinalIgnoreCase)) continue;
+                    var rec = tree.GetRecord(pid);
                     if (string.IsNullOrEmpty(rec.ExePath) || string.Equals(rec.ExePath, exePath, StringComparison.OrdinalIgnoreCase)) continue;
                     if (IsCriticalSystemProcess(rec.ExePath)) continue;
                     if (collected.TryGetValue(rec.ExePath, out var existing)) { existing.Add(pid); continue; }
-                    if (!AreSameFamily(svc.GetRecord(ownPid), rec, svc)) continue;
+                    if (!AreSameFamily(tree.GetRecord(ownPid), rec, tree)) continue;
                     collected[rec.ExePath] = new HashSet<uint> { pid };
                 }
             foreach (var (path, pids) in collected) result.Add(new Member(path, pids.ToList()));
@@ -48,28 +48,28 @@ public static class AppFamily
         return result;
     }
 
-    internal static bool AreRelatedPids(uint ownPid, uint candidatePid, ProcessTree svc)
+    internal static bool AreRelatedPids(uint ownPid, uint candidatePid, ProcessTree tree)
     {
         if (ownPid == candidatePid) return false;
         try
         {
-            return AreSameFamily(svc.GetRecord(ownPid), svc.GetRecord(candidatePid), svc);
+            return AreSameFamily(tree.GetRecord(ownPid), tree.GetRecord(candidatePid), tree);
         }
         catch { return false; }
     }
 
-    internal static bool AreSameFamily(ProcRec own, ProcRec candidate, ProcessTree svc)
-        => IsSameFamilyMember(own, candidate, svc, SharePublisher);
+    internal static bool AreSameFamily(ProcRec own, ProcRec candidate, ProcessTree tree)
+        => IsSameFamilyMember(own, candidate, tree, SharePublisher);
 
-    internal static bool IsSameFamilyMember(ProcRec own, ProcRec candidate, ProcessTree svc,
-        Func<string, string, bool> sameCoReleaser)
+    internal static bool IsSameFamilyMember(ProcRec own, ProcRec candidate, ProcessTree tree,
+        Func<string, string, bool> samePublisher)
     {
         if (own.Pid == 0 || candidate.Pid == 0 || own.Pid == candidate.Pid) return false;
         if (string.IsNullOrEmpty(own.ExePath) || string.IsNullOrEmpty(candidate.ExePath)) return false;
         if (string.Equals(own.ExePath, candidate.ExePath, StringComparison.OrdinalIgnoreCase)) return true;
         if (!ShareInstallRoot(own.ExePath, candidate.ExePath)) return false;
-        if (!IsRelatedByAncestry(own, candidate, svc)) return false;
-        return sameCoReleaser(own.ExePath, candidate.ExePath);
+        if (!IsRelatedByAncestry(own, candidate, tree)) return false;
+        return samePublisher(own.ExePath, candidate.ExePath);
     }
 
     internal static bool ShareInstallRoot(string ownExePath, string candidateExePath)
@@ -93,17 +93,17 @@ public static class AppFamily
         catch { return ""; }
     }
 
-    internal static bool IsRelatedByAncestry(ProcRec own, ProcRec candidate, ProcessTree svc)
-        => ReachesWithinBound(candidate, own, svc) || ReachesWithinBound(own, candidate, svc);
+    internal static bool IsRelatedByAncestry(ProcRec own, ProcRec candidate, ProcessTree tree)
+        => ReachesWithinBound(candidate, own, tree) || ReachesWithinBound(own, candidate, tree);
 
-    static bool ReachesWithinBound(ProcRec start, ProcRec target, ProcessTree svc)
+    static bool ReachesWithinBound(ProcRec start, ProcRec target, ProcessTree tree)
     {
         ProcRec cur = start;
         for (int i = 0; i < MaxAncestryClimb; i++)
         {
             var p = cur.ParentPid;
             if (p == 0 || p == cur.Pid) return false;
-            var parent = svc.GetRecord(p);
+            var parent = tree.GetRecord(p);
             if (!parent.Exists) return false;
             if (parent.CreatedTicks > cur.CreatedTicks) return false;
             if (parent.Pid == target.Pid) return true;
@@ -114,29 +114,29 @@ public static class AppFamily
 
     internal static bool SharePublisher(string pathA, string pathB)
     {
-        var (sigA, prA) = ReleaserIdentity(pathA);
-        var (sigB, prB) = ReleaserIdentity(pathB);
-        if (sigA.Length > 0 || sigB.Length > 0)
-            return sigA.Length > 0 && string.Equals(sigA, sigB, StringComparison.OrdinalIgnoreCase);
-        return prA.Length > 0 && string.Equals(prA, prB, StringComparison.OrdinalIgnoreCase);
+        var (subjectA, companyA) = PublisherIdentity(pathA);
+        var (subjectB, companyB) = PublisherIdentity(pathB);
+        if (subjectA.Length > 0 || subjectB.Length > 0)
+            return subjectA.Length > 0 && string.Equals(subjectA, subjectB, StringComparison.OrdinalIgnoreCase);
+        return companyA.Length > 0 && string.Equals(companyA, companyB, StringComparison.OrdinalIgnoreCase);
     }
 
-    static readonly Dictionary<string, (long Ticks, string Subject, string Company)> ReleaserIdCache = new(StringComparer.OrdinalIgnoreCase);
-    static readonly object ReleaserIdLock = new();
+    static readonly Dictionary<string, (long Ticks, string Subject, string Company)> PublisherIdCache = new(StringComparer.OrdinalIgnoreCase);
+    static readonly object PublisherIdLock = new();
 
-    static (string Subject, string Company) ReleaserIdentity(string path)
+    static (string Subject, string Company) PublisherIdentity(string path)
     {
         if (string.IsNullOrEmpty(path)) return ("", "");
         long ticks;
         try { ticks = File.GetLastWriteTimeUtc(path).Ticks; }
         catch { return ("", ""); }
-        lock (ReleaserIdLock)
-            if (ReleaserIdCache.TryGetValue(path, out var hit) && hit.Ticks == ticks) return (hit.Subject, hit.Company);
+        lock (PublisherIdLock)
+            if (PublisherIdCache.TryGetValue(path, out var hit) && hit.Ticks == ticks) return (hit.Subject, hit.Company);
         string subject = "";
         try { using var cert = X509Certificate.CreateFromSignedFile(path); subject = cert.Subject ?? ""; } catch { subject = ""; }
         string company = "";
         try { company = FileVersionInfo.GetVersionInfo(path).CompanyName?.Trim() ?? ""; } catch { company = ""; }
-        lock (ReleaserIdLock) ReleaserIdCache[path] = (ticks, subject, company);
+        lock (PublisherIdLock) PublisherIdCache[path] = (ticks, subject, company);
         return (subject, company);
     }
 
