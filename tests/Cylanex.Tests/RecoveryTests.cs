@@ -30,14 +30,14 @@ public class RecoveryTests
     public void ClaimOrDefer_drops_the_claim_on_success_and_journals_the_entry_on_failure()
     {
         Journal.Clear();
-        TrayVisibilityClaims.AddClaimedExe("shell:1:2:");
+        TrayVisibilityClaims.AddClaim("shell:1:2:");
         Assert.True(TrayVisibilityClaims.ClaimOrDefer("shell:1:2:", "/apps/a", 7, () => true, new RecoverEntry()));
-        Assert.False(TrayVisibilityClaims.ContainsClaimedExe("shell:1:2:"));
+        Assert.False(TrayVisibilityClaims.ContainsClaim("shell:1:2:"));
         Assert.Empty(Journal.Load());
 
-        TrayVisibilityClaims.AddClaimedExe("shell:3:4:");
+        TrayVisibilityClaims.AddClaim("shell:3:4:");
         Assert.False(TrayVisibilityClaims.ClaimOrDefer("shell:3:4:", "/apps/b", 8, () => false, new RecoverEntry { ExePath = "/apps/b" }));
-        Assert.True(TrayVisibilityClaims.ContainsClaimedExe("shell:3:4:"));
+        Assert.True(TrayVisibilityClaims.ContainsClaim("shell:3:4:"));
         Assert.Equal("/apps/b", Assert.Single(Journal.Load()).ExePath);
         Journal.Clear();
     }

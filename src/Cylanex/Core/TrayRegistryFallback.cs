@@ -58,19 +58,19 @@ public static class TrayRegistryFallback
         {
             using var root = Registry.CurrentUser.OpenSubKey(NotifyKey, writable: true);
             if (root is null) return;
-            foreach (var tv in demoted)
+            foreach (var icon in demoted)
             {
-                using var key = root.OpenSubKey(tv.SubKey, writable: true);
+                using var key = root.OpenSubKey(icon.SubKey, writable: true);
                 if (key is null) continue;
 
                 // The claim's exe is empty when the ExecutablePath value has gone.
                 string exe = key.GetValue("ExecutablePath") is string path ? TrayEnumerator.NormalizePath(path) : "";
                 // Each icon is claimed under its own "registry:<subkey>" key, with a recovery
                 // entry holding only that icon.
-                TrayVisibilityClaims.ClaimOrDefer("registry:" + tv.SubKey, exe, 0, () => Apply(tv), new RecoverEntry
+                TrayVisibilityClaims.ClaimOrDefer("registry:" + icon.SubKey, exe, 0, () => Apply(icon), new RecoverEntry
                 {
                     ExePath = exe,
-                    RegistryDemoted = [tv]
+                    RegistryDemoted = [icon]
                 });
             }
         }
@@ -80,16 +80,16 @@ public static class TrayRegistryFallback
     }
 
     /// <summary>One demoted icon back to its previous value: the value is removed when it was unset, else the saved previous is written.</summary>
-    private static bool Apply(Demoted tv)
+    private static bool Apply(Demoted icon)
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(NotifyKey + @"\" + tv.SubKey, writable: true);
+            using var key = Registry.CurrentUser.OpenSubKey(NotifyKey + @"\" + icon.SubKey, writable: true);
             if (key is null) return true; // settings key gone; nothing to restore
-            if (tv.Previous == Absent)
+            if (icon.Previous == Absent)
                 key.DeleteValue("IsPromoted", throwOnMissingValue: false);
             else
-                key.SetValue("IsPromoted", tv.Previous, RegistryValueKind.DWord);
+                key.SetValue("IsPromoted", icon.Previous, RegistryValueKind.DWord);
             return true;
         }
         catch

@@ -101,7 +101,7 @@ public static class TrayShellState
             // hidden by anything else stay out of the result.
             if (IsHiddenByApp(icon))
             {
-                if (TrayVisibilityClaims.ContainsClaimedExe(ClaimKey(icon)))
+                if (TrayVisibilityClaims.ContainsClaim(ClaimKey(icon)))
                     done.Add(icon);
                 continue;
             }
@@ -138,7 +138,7 @@ public static class TrayShellState
             bool ok = HideCore(icon, hide: true);
             // The claim is recorded only after the native hide succeeds.
             if (ok)
-                TrayVisibilityClaims.AddClaimedExe(ClaimKey(icon));
+                TrayVisibilityClaims.AddClaim(ClaimKey(icon));
 
             return ok;
         }

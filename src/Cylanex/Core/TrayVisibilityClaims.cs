@@ -5,12 +5,12 @@ public static class TrayVisibilityClaims
 {
     private static readonly HashSet<string> Claimed = new(StringComparer.OrdinalIgnoreCase);
 
-    public static bool ContainsClaimedExe(string key)
+    public static bool ContainsClaim(string key)
     {
         lock (Claimed) return Claimed.Contains(key);
     }
 
-    public static void AddClaimedExe(string key)
+    public static void AddClaim(string key)
     {
         lock (Claimed) Claimed.Add(key);
     }
