@@ -15,7 +15,7 @@ public sealed class GhostApp
     /// </summary>
     private bool _hideTaskbarButton = true;
     private bool _hideTrayIcon = true;
-    private bool _hideInAppSwitcher = false;
+    private bool _hideSwitcherEntries = false;
     private bool _enabled = true;
 
     public string ExePath         { get => _exePath;         set => _exePath = value; }
@@ -23,9 +23,6 @@ public sealed class GhostApp
     public string Label           { get => _label;           set => _label = value; }
     public bool   HideTaskbarButton  { get => _hideTaskbarButton;  set => _hideTaskbarButton = value; }
     public bool   HideTrayIcon       { get => _hideTrayIcon;       set => _hideTrayIcon = value; }
-    /// <summary>
-    /// This property is backed by _hideInAppSwitcher despite the differing name.
-    /// </summary>
-    public bool   HideSwitcherEntries { get => _hideInAppSwitcher;  set => _hideInAppSwitcher = value; }
+    public bool   HideSwitcherEntries { get => _hideSwitcherEntries; set => _hideSwitcherEntries = value; }
     public bool   Enabled            { get => _enabled;            set => _enabled = value; }
 }
