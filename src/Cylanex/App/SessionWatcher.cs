@@ -64,7 +64,7 @@ public sealed class SessionWatcher : IDisposable
         {
             // Stopping inside Tick makes the timer one-shot per arming.
             timer.Stop();
-            _Run();
+            RunBack();
         };
         return timer;
     }
@@ -73,7 +73,7 @@ public sealed class SessionWatcher : IDisposable
         "Reliability",
         "CA1031:Do not catch general exception types",
         Justification = "A WPF Tick is an async-void boundary: an escaped exception could terminate the tray.")]
-    private void _Run()
+    private void RunBack()
     {
         try
         {
@@ -87,7 +87,7 @@ public sealed class SessionWatcher : IDisposable
 
     private void RunAndArmSettleCheck()
     {
-        _Run();
+        RunBack();
         // Created once and reused for every later edge.
         _settleTimer ??= CreateSettleTimer();
         // Restarting resets the interval. Edges at t=0 s and t=2 s give immediate runs at 0 and 2,
