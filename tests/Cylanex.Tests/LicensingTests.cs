@@ -215,22 +215,22 @@ public class LicensingHelpersTests
     [Fact]
     public void Refusal_codes_count_only_with_their_status_and_the_known_ones_are_stored_and_read_back()
     {
-        Assert.Equal(StoreRefusalReason.InvalidExpired, ChannelMapper.ParseChannel(402, LaunchGateStatusCodes.RemoteInvalidExpired));
-        Assert.Equal(StoreRefusalReason.TokenRevoked, ChannelMapper.ParseChannel(410, LaunchGateStatusCodes.RemoteTokenRevoked));
-        Assert.Equal(StoreRefusalReason.CapacityReached, ChannelMapper.ParseChannel(409, LaunchGateStatusCodes.RemoteActivationCapacityReached));
-        Assert.Equal(StoreRefusalReason.Failed, ChannelMapper.ParseChannel(409, LaunchGateStatusCodes.RemoteTokenRevoked));
-        Assert.Equal(StoreRefusalReason.Failed, ChannelMapper.ParseChannel(402, null));
+        Assert.Equal(StoreRefusalReason.InvalidExpired, RefusalReasonMapper.ParseReason(402, LaunchGateStatusCodes.RemoteInvalidExpired));
+        Assert.Equal(StoreRefusalReason.TokenRevoked, RefusalReasonMapper.ParseReason(410, LaunchGateStatusCodes.RemoteTokenRevoked));
+        Assert.Equal(StoreRefusalReason.CapacityReached, RefusalReasonMapper.ParseReason(409, LaunchGateStatusCodes.RemoteActivationCapacityReached));
+        Assert.Equal(StoreRefusalReason.Failed, RefusalReasonMapper.ParseReason(409, LaunchGateStatusCodes.RemoteTokenRevoked));
+        Assert.Equal(StoreRefusalReason.Failed, RefusalReasonMapper.ParseReason(402, null));
 
         foreach (var reason in new[] { StoreRefusalReason.InvalidExpired, StoreRefusalReason.TokenRevoked, StoreRefusalReason.CapacityReached })
         {
-            ChannelStore.SaveChannel(reason);
-            Assert.Equal(reason, ChannelStore.LoadChannel());
+            RefusalReasonStore.SaveReason(reason);
+            Assert.Equal(reason, RefusalReasonStore.LoadReason());
         }
-        ChannelStore.SaveChannel(StoreRefusalReason.Failed);
-        Assert.Equal(StoreRefusalReason.CapacityReached, ChannelStore.LoadChannel());
-        ChannelStore.DeleteChannel();
-        Assert.Null(ChannelStore.LoadChannel());
-        Assert.Null(ChannelStore.ParseChannelName(" unknown "));
+        RefusalReasonStore.SaveReason(StoreRefusalReason.Failed);
+        Assert.Equal(StoreRefusalReason.CapacityReached, RefusalReasonStore.LoadReason());
+        RefusalReasonStore.DeleteReason();
+        Assert.Null(RefusalReasonStore.LoadReason());
+        Assert.Null(RefusalReasonStore.ParseReasonName(" unknown "));
     }
 
     [Fact]

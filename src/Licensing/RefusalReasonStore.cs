@@ -7,15 +7,15 @@ namespace Licensing;
 /// <summary>
 /// Persists the last refusal reason as a single line of text in the app's data directory.
 /// </summary>
-internal static class ChannelStore
+internal static class RefusalReasonStore
 {
-    private static string ChannelFile => CylanexPaths.In("channel");
+    private static string ReasonFile => CylanexPaths.In("channel");
 
     /// <summary>
-    /// This must stay the inverse of ParseChannelName for the three known reasons. Otherwise a
+    /// This must stay the inverse of ParseReasonName for the three known reasons. Otherwise a
     /// saved reason would not load back.
     /// </summary>
-    internal static string? GetChannelName(StoreRefusalReason reason)
+    internal static string? GetReasonName(StoreRefusalReason reason)
     {
         return reason switch
         {
@@ -26,7 +26,7 @@ internal static class ChannelStore
         };
     }
 
-    internal static StoreRefusalReason? ParseChannelName(string? text)
+    internal static StoreRefusalReason? ParseReasonName(string? text)
     {
         // Trim tolerates surrounding whitespace. Null, empty or unknown text yields null.
         var value = text?.Trim();
@@ -39,18 +39,18 @@ internal static class ChannelStore
         return null;
     }
 
-    internal static bool IsKnownChannel(StoreRefusalReason reason)
+    internal static bool IsKnownReason(StoreRefusalReason reason)
     {
-        return GetChannelName(reason) != null;
+        return GetReasonName(reason) != null;
     }
 
-    internal static StoreRefusalReason? LoadChannel()
+    internal static StoreRefusalReason? LoadReason()
     {
         try
         {
-            if (!File.Exists(ChannelFile))
+            if (!File.Exists(ReasonFile))
                 return null;
-            return ParseChannelName(File.ReadAllText(ChannelFile));
+            return ParseReasonName(File.ReadAllText(ReasonFile));
         }
         catch
         {
@@ -59,9 +59,9 @@ internal static class ChannelStore
         }
     }
 
-    internal static void SaveChannel(StoreRefusalReason reason)
+    internal static void SaveReason(StoreRefusalReason reason)
     {
-        var name = GetChannelName(reason);
+        var name = GetReasonName(reason);
         // Reasons without a name, such as Failed, are not written, and any existing file is left
         // as it is.
         if (name == null)
@@ -69,21 +69,21 @@ internal static class ChannelStore
 
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ChannelFile)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(ReasonFile)!);
             // Write failures are swallowed, so persistence is best effort only.
-            File.WriteAllText(ChannelFile, name);
+            File.WriteAllText(ReasonFile, name);
         }
         catch
         {
         }
     }
 
-    internal static void DeleteChannel()
+    internal static void DeleteReason()
     {
         try
         {
-            if (File.Exists(ChannelFile))
-                File.Delete(ChannelFile);
+            if (File.Exists(ReasonFile))
+                File.Delete(ReasonFile);
         }
         catch
         {

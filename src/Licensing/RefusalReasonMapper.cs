@@ -6,9 +6,9 @@ namespace Licensing;
 /// <summary>
 /// Maps the HTTP status and error code of a remote activation exchange to a refusal reason.
 /// </summary>
-internal static class ChannelMapper
+internal static class RefusalReasonMapper
 {
-    internal static StoreRefusalReason ParseChannel(int httpStatus, string? errorCode)
+    internal static StoreRefusalReason ParseReason(int httpStatus, string? errorCode)
     {
         // An error code counts only together with its matching status. Any other pair, including a
         // null code, maps to Failed.
