@@ -31,8 +31,8 @@ internal sealed partial class VerifiedDownloader : IFileDownloader
         return key;
     }
 
-    internal static bool HashMatches(string content, byte[] signature)
-        => HashMatches(content, signature, Unseal());
+    internal static bool SignatureMatches(string content, byte[] signature)
+        => SignatureMatches(content, signature, Unseal());
 
     private static bool IsManifestUrl(string url)
     {
@@ -79,7 +79,7 @@ internal sealed partial class VerifiedDownloader : IFileDownloader
             // Trim drops a trailing newline. Text with an odd length or non-hex characters throws
             // FormatException, which is treated as an invalid signature.
             var sig = Convert.FromHexString(sigHex.Trim());
-            valid = HashMatches(manifestJson, sig);
+            valid = SignatureMatches(manifestJson, sig);
         }
         catch (FormatException)
         {
