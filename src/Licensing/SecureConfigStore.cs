@@ -19,9 +19,9 @@ internal sealed class SecureConfigStore
     public SecureConfigStore(LicenseManager licenseManager, string appDataDir = null)
     {
         this.licenseManager = licenseManager;
-        string text = appDataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.
+        string dataDir = appDataDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StringTable.
             ResourceString58());
-        filePath = Path.Combine(text, StringTable.ResourceString76());
+        filePath = Path.Combine(dataDir, StringTable.ResourceString76());
     }
 
     public bool Save(byte[] payload)
@@ -33,28 +33,28 @@ internal sealed class SecureConfigStore
 
         try
         {
-            byte[] array = RandomNumberGenerator.GetBytes(12);
-            byte[] array2 = new byte[payload.Length];
-            byte[] tag = new byte[16];
-            var value = new AesGcm(key, 16);
+            byte[] nonce = RandomNumberGenerator.GetBytes(NonceSize);
+            byte[] ciphertext = new byte[payload.Length];
+            byte[] tag = new byte[TagSize];
+            var aes = new AesGcm(key, TagSize);
             try
             {
-                value.Encrypt(array, payload, array2, tag);
+                aes.Encrypt(nonce, payload, ciphertext, tag);
             }
             finally
             {
-                ((IDisposable)value).Dispose();
+                aes.Dispose();
             }
 
-            byte[] array3 = new byte[28 + array2.Length];
-            Buffer.BlockCopy(array, 0, array3, 0, 12);
-            Buffer.BlockCopy(tag, 0, array3, 12, tag.Length);
-            Buffer.BlockCopy(array2, 0, array3, 28, array2.Length);
-            byte[] inArr = ProtectedData.Protect(array3, Entropy, DataProtectionScope.CurrentUser);
+            byte[] blob = new byte[NonceSize + TagSize + ciphertext.Length];
+            Buffer.BlockCopy(nonce, 0, blob, 0, NonceSize);
+            Buffer.BlockCopy(tag, 0, blob, NonceSize, tag.Length);
+            Buffer.BlockCopy(ciphertext, 0, blob, NonceSize + TagSize, ciphertext.Length);
+            byte[] protectedBlob = ProtectedData.Protect(blob, Entropy, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-            string text = filePath + StringTable.ResourceString77();
-            File.WriteAllBytes(text, inArr);
-            File.Move(text, filePath, overwrite: true);
+            string tempPath = filePath + StringTable.ResourceString77();
+            File.WriteAllBytes(tempPath, protectedBlob);
+            File.Move(tempPath, filePath, overwrite: true);
             return true;
         }
         catch
@@ -81,27 +81,27 @@ internal sealed class SecureConfigStore
 
         try
         {
-            byte[] array = ProtectedData.Unprotect(File.ReadAllBytes(filePath), Entropy, DataProtectionScope.CurrentUser);
-            if (array.Length < 28)
+            byte[] blob = ProtectedData.Unprotect(File.ReadAllBytes(filePath), Entropy, DataProtectionScope.CurrentUser);
+            if (blob.Length < NonceSize + TagSize)
             {
                 return null;
             }
 
-            byte[] array2 = array[..12];
-            byte[] array3 = array[12..28];
-            byte[] array4 = array[28..];
-            byte[] array5 = new byte[array4.Length];
-            var value = new AesGcm(key, 16);
+            byte[] nonce = blob[..NonceSize];
+            byte[] tag = blob[NonceSize..(NonceSize + TagSize)];
+            byte[] ciphertext = blob[(NonceSize + TagSize)..];
+            byte[] plaintext = new byte[ciphertext.Length];
+            var aes = new AesGcm(key, TagSize);
             try
             {
-                value.Decrypt(array2, array4, array3, array5);
+                aes.Decrypt(nonce, ciphertext, tag, plaintext);
             }
             finally
             {
-                ((IDisposable)value).Dispose();
+                aes.Dispose();
             }
 
-            return array5;
+            return plaintext;
         }
         catch
         {
