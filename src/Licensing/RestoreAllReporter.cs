@@ -32,10 +32,9 @@ internal static class RestoreAllReporter
             var restored = 0;
             try
             {
-                string? journalPath = null;
                 // A failing recovery leaves restored at 0, so the nothing-restored message is
                 // shown.
-                restored = RecoveryService.RecoverAndClear(new RecoveryJournal(journalPath));
+                restored = RecoveryService.RecoverAndClear(new RecoveryJournal(null));
             }
             catch
             {
