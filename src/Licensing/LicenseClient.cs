@@ -8,7 +8,7 @@ using Cylanex.Core;
 
 namespace Licensing;
 
-/// <summary>Вызовы сервера лицензий: проверка ключа с привязкой к устройству.</summary>
+/// <summary>Calls to the licence server: checks a key bound to this device.</summary>
 internal static class LicenseClient
 {
     public enum LicenseStatus

@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Licensing;
 
-/// <summary>Ставит окно по центру владельца поверх остальных и активирует его после первой отрисовки.</summary>
+/// <summary>Centres the window on its owner, keeps it on top and activates it once it has first rendered.</summary>
 internal static class WindowHelper
 {
     public static void ShowTopmost(Window window)

@@ -65,7 +65,7 @@ public partial class OfflineAppsWindow : Window
                 Style = (Style)FindResource(Theme.Caption),
             });
             var row = new CheckBox { Content = content, ContentTemplate = null, Margin = new Thickness(0, 6, 0, 10), VerticalContentAlignment = VerticalAlignment.Top };
-            // Подпись для чекбокса — сам путь (иначе лейбл был бы составным объектом).
+            // The check box is named by the path itself; otherwise its label would be the composite content.
             AutomationProperties.SetName(row, rule.Match.ExePath);
             var key = rule.Match.ExePath;
             row.Checked += (_, _) => { selected.Add(key); RemoveButton.IsEnabled = true; };
